@@ -1,0 +1,7 @@
+namespace ApiServer.ApiStruct
+{
+    public class DataCreateClient
+    {
+        public bool Status { get; set; }
+    }
+}

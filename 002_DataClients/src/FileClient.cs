@@ -71,9 +71,9 @@ namespace DataClients
                 }
                 catch (Exception e)
                 {
-                    Logger.Add("Can't read file: " + file_name, Logger.Level.ERRORS);
-                    Logger.Add(e.Message, Logger.Level.ERRORS);
-                    Logger.Add(e.StackTrace, Logger.Level.ERRORS);
+                    Logger.Add("Can't read file: " + file_name, Logger.Level.error);
+                    Logger.Add(e.Message, Logger.Level.error);
+                    Logger.Add(e.StackTrace, Logger.Level.error);
                     return new byte[] { };
                 }
                 finally
@@ -133,9 +133,9 @@ namespace DataClients
                     }
                     catch (Exception e)
                     {
-                        Logger.Add("Can't extract: " + gzArchiveName, Logger.Level.ERRORS);
-                        Logger.Add(e.Message, Logger.Level.ERRORS);
-                        Logger.Add(e.StackTrace, Logger.Level.ERRORS);
+                        Logger.Add("Can't extract: " + gzArchiveName, Logger.Level.error);
+                        Logger.Add(e.Message, Logger.Level.error);
+                        Logger.Add(e.StackTrace, Logger.Level.error);
                     }
                 }
             }
@@ -154,9 +154,9 @@ namespace DataClients
                 }
                 catch (Exception e)
                 {
-                    Logger.Add("Can't extract: " + tarFileName, Logger.Level.ERRORS);
-                    Logger.Add(e.Message, Logger.Level.ERRORS);
-                    Logger.Add(e.StackTrace, Logger.Level.ERRORS);
+                    Logger.Add("Can't extract: " + tarFileName, Logger.Level.error);
+                    Logger.Add(e.Message, Logger.Level.error);
+                    Logger.Add(e.StackTrace, Logger.Level.error);
                 }
             }
         }

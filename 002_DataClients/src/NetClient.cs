@@ -32,7 +32,7 @@ namespace DataClients
         #endregion
 
         private IPEndPoint IpPoint;
-        private String ServerStr = "10.10.45.152";
+        private String ServerStr = Environment.GetEnvironmentVariable("STP_SERVER") ?? "10.10.45.152";
         private Int32 PortStr = 1070;
 
         public NetClient()
@@ -181,7 +181,7 @@ namespace DataClients
             }
             finally
             {
-                Socket.Disconnect(false);
+                if (Socket.Connected) Socket.Disconnect(false);
             }
         }
 

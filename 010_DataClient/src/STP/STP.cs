@@ -259,9 +259,9 @@ namespace STP
 
     public class IshData
     {
-        DateTime time;
-        ushort id;
-        string value;
+        public DateTime time;
+        public ushort id;
+        public string value;
     }
 
     public static class Converter

@@ -1,15 +1,15 @@
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Drawing;
-using PdfSharp.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Fonts;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using DataClients;
 
-using Document = MigraDoc.DocumentObjectModel.Document;
+using Document = MigraDocCore.DocumentObjectModel.Document;
 
 namespace Mailing
 {
@@ -32,7 +32,7 @@ namespace Mailing
             fontResolver.AddFont("TNR", XFontStyle.Italic, $"./timesi.ttf", false, false);
             Section section = document.AddSection();
             section.PageSetup.PageFormat = PageFormat.A4;
-            section.PageSetup.Orientation = MigraDoc.DocumentObjectModel.Orientation.Portrait;
+            section.PageSetup.Orientation = MigraDocCore.DocumentObjectModel.Orientation.Portrait;
             section.PageSetup.BottomMargin = new Unit(20, UnitType.Millimeter);
             section.PageSetup.TopMargin = new Unit(20, UnitType.Millimeter);
             section.PageSetup.LeftMargin = new Unit(30, UnitType.Millimeter);
@@ -70,7 +70,7 @@ namespace Mailing
                 table.Format.Font.Size = 12;
                 table.Format.Font.Name = "TNR";
                 table.Style = "Table";
-                table.Borders.Color = new MigraDoc.DocumentObjectModel.Color(0, 0, 0);
+                table.Borders.Color = new MigraDocCore.DocumentObjectModel.Color(0, 0, 0);
                 table.Borders.Width = 0.25;
                 table.Borders.Left.Width = 0.5;
                 table.Borders.Right.Width = 0.5;
@@ -82,7 +82,7 @@ namespace Mailing
 
                 Row row = table.AddRow();
                 row.HeadingFormat = true;
-                row.VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Center;
+                row.VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Center;
                 row.Format.Font.Bold = true;
                 row.Cells[0].AddParagraph("Начало тех. цикла");
                 // The two heading rows share the cycle name and duration cells through MergeDown =
@@ -93,7 +93,7 @@ namespace Mailing
 
                 row = table.AddRow();
                 row.HeadingFormat = true;
-                row.VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Center;
+                row.VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Center;
                 row.Format.Font.Bold = true;
                 row.Cells[0].AddParagraph("Конец тех. цикла");
                 row.Cells[2].AddParagraph("Конец работы SZO");
@@ -119,7 +119,7 @@ namespace Mailing
                     {
                         row = table.AddRow();
                         row.HeadingFormat = true;
-                        row.VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Center;
+                        row.VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Center;
                         if (k == 0)
                         {
                             row.Cells[0].AddParagraph(cycle.start.ToString("yyyy.MM.dd HH:mm:ss"));
@@ -143,7 +143,7 @@ namespace Mailing
                         }
                         row = table.AddRow();
                         row.HeadingFormat = true;
-                        row.VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Center;
+                        row.VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Center;
                         if (works.Count / 2 == k && works.Count % 2 == 1)
                         {
                             row.Cells[0].AddParagraph(cycle.end.ToString("yyyy.MM.dd HH:mm:ss"));
@@ -195,6 +195,7 @@ namespace Mailing
         public class EZFontResolver : IFontResolver
         {
             private static EZFontResolver _singleton;
+            private static readonly IFontResolver Platform = new PdfSharpCore.Utils.FontResolver();
 
             private readonly Dictionary<string, EZFontInfo> _fonts = new Dictionary<string, EZFontInfo>();
 
@@ -208,6 +209,8 @@ namespace Mailing
 
             private EZFontResolver()
             { }
+
+            public string DefaultFontName => "TNR";
 
             public static EZFontResolver Get
             {
@@ -273,8 +276,7 @@ namespace Mailing
                     info.FaceName = info.FaceName + "|i";
                 }
 
-                var data_loc = GetFont(info.FaceName);
-                if (data_loc != null)
+                if (_fonts.ContainsKey(info.FaceName))
                     throw new Exception("Font " + familyName + " with this style was already registered.");
 
                 _fonts.Add(info.FaceName.ToLower(), info);
@@ -292,9 +294,9 @@ namespace Mailing
                     return info_loc;
                 }
 
-                // Unregistered family/style pairs give null, and PDFsharp falls back to its own
-                // handling.
-                return null;
+                // Unregistered family/style pairs go to PdfSharpCore's own resolver of the
+                // installed fonts.
+                return Platform.ResolveTypeface(familyName, isBold, isItalic);
             }
 
             public byte[] GetFont(string faceName)
@@ -305,7 +307,7 @@ namespace Mailing
                     return info.Data;
                 }
 
-                return null;
+                return Platform.GetFont(faceName);
             }
         }
 

@@ -10,7 +10,7 @@ namespace Mailing
         /// <summary>
         /// One shared client for every send; port 25 with no credentials set.
         /// </summary>
-        private static SmtpClient Smtp = new SmtpClient("mail.plant.example", 25);
+        private static SmtpClient Smtp = new SmtpClient(Environment.GetEnvironmentVariable("SMTP_HOST") ?? "mail.plant.example", 25);
 
         private static string Subject = "Контроль работы SZO";
         private static string Body = "Ежедневная рассылка контроля работы водокольцевых насосов SZO на ВДП в цехе №32";

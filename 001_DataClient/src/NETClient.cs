@@ -97,6 +97,9 @@ namespace DataClient
             TCP_COM_FIX_DB_CYCLE = 74,			// для 6-ти печного режима   
         }
 
+        // Code pages 866 and 1251 (here and in Pasport) come from the code-pages provider.
+        static NETClient() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
         // External properties.
         public double Status => (double)Download_NH_Data.size / Download_NH_Data.fullSize;
         public string Ip { get; set; }

@@ -8,7 +8,7 @@ using System.Net;
 
 namespace DataClient
 {
-    public class STPClient
+    public partial class STPClient
     {
         #region Variables
         private Logger log = LogManager.GetCurrentClassLogger();
@@ -29,6 +29,20 @@ namespace DataClient
         /// Returns a copy of the list, so changes to the array do not reach the stored servers.
         /// </summary>
         public Struct.server[] ListServers => servers.ToArray();
+        public Struct.server? Server => UseServer == -1 ? null : ((Struct.server?)ListServers[UseServer]);
+        /// <summary>
+        /// The client of the selected server, connected on first use. _netClient holds one client
+        /// a server, in the order of the list.
+        /// </summary>
+        private NETClient NETClient
+        {
+            get
+            {
+                if (!_netClient[UseServer].Connected()) _netClient[UseServer].Connect();
+                return _netClient[UseServer];
+            }
+        }
+        private List<NETClient> _netClient = new();
         #endregion
         /// <summary>
         /// Returns -1 when no server has this name.
@@ -99,6 +113,7 @@ namespace DataClient
             }
 
             servers.Add(new Struct.server(name, ip, port, dir));
+            _netClient.Add(new NETClient() { Ip = ip, Port = port });
             // Adding a server always moves the selection back to the first server.
             UseServer = 0;
             log.Trace("Server (name=" + name + ";ip=" + ip + ";port=" + port + ";dir=" + dir + ") added.");
@@ -135,6 +150,7 @@ namespace DataClient
             log.Trace("Server id=" + id + " changed: name=" + name + ";ip=" + ip + ";port=" + port + ";dir=" + dir + ";.");
             // The whole entry is replaced, and the selection index is left unchanged.
             servers[id] = srv;
+            _netClient[id] = new NETClient() { Ip = ip, Port = port };
 
             return true;
         }
@@ -161,12 +177,14 @@ namespace DataClient
 
             log.Trace("Server id=" + id + ";name=" + servers[id].name + ";ip=" + servers[id].ip + ";port=" + servers[id].port + ";dir=" + servers[id].dir + "; removed.");
             servers.RemoveAt(id);
+            _netClient.RemoveAt(id);
             // Removal shifts later indexes down. Resetting to 0 keeps the selection in range, and
             // it becomes -1 once the list is empty.
             UseServer = 0;
 
             return true;
         }
+        public bool RemoveServer(int id) => RemoveServerById(id);
         public bool RemoveServerByName(string name)
         {
             int index = servers.FindIndex(x => x.name == name);

@@ -7,6 +7,9 @@ using System.Diagnostics;
 using DataClient.Struct;
 using System.Text;
 using System.IO;
+using System.Net.Http;
+using System.Text.Json;
+using System.Threading.Tasks;
 
 namespace DataClient
 {
@@ -257,6 +260,40 @@ namespace DataClient
             }
             catch { }
             return new Pasport();
+        }
+
+        // Calls of ApiServer, at API_SERVER (default http://localhost:5000), with the bodies of
+        // its ApiStruct classes; each answers whether the server did it, or found it.
+        private static readonly HttpClient api = new HttpClient() { BaseAddress = new Uri(Environment.GetEnvironmentVariable("API_SERVER") ?? "http://localhost:5000") };
+
+        private static async Task<JsonElement> Post(string route, object body)
+        {
+            var response = await api.PostAsync(route, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"));
+            return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+        }
+
+        public async Task<bool> IsDataConatin(string name)
+        {
+            var answer = await Post("Data/check", new { Status = true, DateAndTime = DateTime.Now, Name = name });
+            return answer.GetProperty("status").GetBoolean() && answer.GetProperty("exist").GetBoolean();
+        }
+
+        public async Task<bool> CreateData(string name)
+        {
+            var answer = await Post("Data/create", new { Status = true, DateAndTime = DateTime.Now, Name = name, Struct = File.ReadAllBytes(name) });
+            return answer.GetProperty("status").GetBoolean();
+        }
+
+        public async Task<bool> CheckPasport(string name)
+        {
+            var answer = await Post("Pasport/check", new { Status = true, DateAndTime = DateTime.Now, Name = name });
+            return answer.GetProperty("status").GetBoolean() && answer.GetProperty("exist").GetBoolean();
+        }
+
+        public async Task<bool> CreatePasport(Pasport pasport)
+        {
+            var answer = await Post("Pasport/create", new { Status = true, Pasp = pasport });
+            return answer.GetProperty("status").GetBoolean();
         }
     }
 

@@ -4,11 +4,23 @@ using System.Linq;
 using System.Text;
 using System.Diagnostics;
 using System.Buffers.Binary;
+using System.Text.Json.Serialization;
 
 namespace DataClient.Struct
 {
     public class Pasport
     {
+        public Pasport() { }
+
+        /// <summary>
+        /// A passport from the words typed after a command: the melt number, then its start.
+        /// </summary>
+        public Pasport(string[] words)
+        {
+            nplav = words[0];
+            if (words.Length > 1 && DateTime.TryParse(words[1], out var start)) dStart = start;
+        }
+
         internal static Pasport CreatePasport(byte[] raw)
         {
             var pasport = new Pasport();
@@ -51,11 +63,11 @@ namespace DataClient.Struct
         }
         public bool HasData => iS != "-1";
         public byte? numVDP;
-        public DateTime? dStart;
+        [JsonInclude] public DateTime? dStart;
         public DateTime? dEnd;
         public bool hasPasport = false;
         public int kod_npl;
-        public string nplav;
+        [JsonInclude] public string nplav;
         public string rm;
         public string splav;
         public string iS;

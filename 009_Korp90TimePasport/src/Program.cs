@@ -140,7 +140,7 @@ namespace Korp90TimePasport
 
         public static void CreateDbConnection()
         {
-            dbConnect = new OdbcConnection("Driver={SQL Anywhere 12};UID=asutp;PWD=<password>;DBN=ceh32;HOST=10.10.45.3:2638;");
+            dbConnect = new OdbcConnection(Environment.GetEnvironmentVariable("KORP90_DB") ?? "Driver={SQL Anywhere 12};UID=asutp;PWD=<password>;DBN=ceh32;HOST=10.10.45.3:2638;");
         }
 
         public static DBPasport FindPasport(string nPlav)

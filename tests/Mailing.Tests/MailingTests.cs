@@ -23,7 +23,11 @@ public class MailingJobTests : IDisposable
         File.WriteAllText(Path.Combine(work, "mail.list"), "boss@plant.example not-an-address\nOps@Plant.example boss@plant.example\n");
         // A mail server of its own on 127.0.0.2:25, writing what it receives into a Maildir.
         smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-m aiosmtpd -n -l 127.0.0.2:25 -c aiosmtpd.handlers.Mailbox {work}/box"));
-        System.Threading.Thread.Sleep(1500);
+        for (int i = 0; i < 100; i++)
+        {
+            try { using (new System.Net.Sockets.TcpClient("127.0.0.2", 25)) break; }
+            catch (System.Net.Sockets.SocketException) { System.Threading.Thread.Sleep(100); }
+        }
     }
 
     public void Dispose()

@@ -6,7 +6,7 @@ namespace DataClientExample
 {
     /// <summary>
     /// Shows DataClient's calls against a recorder server: the server list from
-    /// Config/config.json, direct server calls, and furnace 3's tech cycles and analog series.
+    /// Config/config.json, direct server calls (one passport download), and furnace 3's tech cycles and analog series.
     /// </summary>
     class Program
     {
@@ -31,6 +31,8 @@ namespace DataClientExample
             Console.WriteLine("Server time: " + net.Full_Server_Time().ToString("yyyy.MM.dd HH:mm:ss"));
             net.Full_Keep_Alive();
             Console.WriteLine("2020/07/13: " + string.Join(", ", net.Full_Dir_Browse("2020/07/13")));
+            var pasport = net.Full_Pasp_Download("2020/07/20/12-00-17-3.pasp");
+            Console.WriteLine($"Passport: melt {pasport.nplav.TrimEnd('\0')}, alloy {pasport.splav.TrimEnd('\0')}");
             net.Close();
 
             var start = new DateTime(2020, 7, 14);

@@ -3,7 +3,8 @@
 //   DataClients.NetClient's marked packets (first port, 1070) and
 //   DataClient.NETClient's format (second port, 1071).
 // Data folder: version.txt (the banner), daily files yyyyMMdd.vvi and other files by name at
-// its top, passports in yyyy/MM/dd/*.pasp. Every reply is read from these files.
+// its top, passports in yyyy/MM/dd/*.pasp (each in the layout of the client that reads it).
+// Every reply is read from these files.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -151,8 +152,8 @@ namespace RecorderServer
                         var name = $"{date:yyyyMMdd}.{int.Parse(p[3]) + 1:D2}{p[2]}";
                         s.Write(WithHead(ReadFile(name), 256));
                         break;
-                    case 4: // pasp_download
-                        s.Write(WithHead(ReadFile(val), 256));
+                    case 4: // pasp_download: the stored record, whose first 256 bytes are the head
+                        s.Write(ReadFile(val) ?? WithHead(null, 256));
                         break;
                     case uint.MaxValue: // by_name
                         s.Write(WithHead(ReadFile(val), 32));

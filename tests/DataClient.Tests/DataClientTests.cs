@@ -57,7 +57,8 @@ public class DataClientJobTests
         Assert.Equal(256 + 6 * 18, net.Full_Download_NH(new DateTime(2020, 7, 14), 3, 2).Length);
         Assert.Equal(256 + 6 * 18, net.Full_Download(new DateTime(2020, 7, 14), 3, 2).Length);
         Assert.Equal(32 + 4 * 9, net.Full_By_Name(@"TECH_C4\VDP3\VDP3_P202007.T_C").Length);
-        Assert.Equal(1528, net.Full_Pasp_Download("2020/07/13/10-00-31-5.pasp").kod_npl);
+        var pasport = net.Full_Pasp_Download("2020/07/20/12-00-17-3.pasp");
+        Assert.Equal(("17-3", "ВТ3-1", 2223), (pasport.nplav.TrimEnd('\0'), pasport.splav.TrimEnd('\0'), pasport.PaspByte?.Length));
         Assert.Equal(32, net.Full_By_Name("missing.file").Length);
         net.Close();
     }

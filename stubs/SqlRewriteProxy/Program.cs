@@ -4,6 +4,7 @@
 // Every other message passes through untouched, so PostgreSQL does the real work.
 // Usage: SqlRewriteProxy [listen port, 2638] [PostgreSQL host, 127.0.0.1] [PostgreSQL port, 5432]
 using System;
+using System.Buffers.Binary;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -52,8 +53,8 @@ namespace SqlRewriteProxy
                     while (true)
                     {
                         var len = await ReadExact(c, 4);
-                        startup = len.Concat(await ReadExact(c, BigEndian(len) - 4)).ToArray();
-                        int code = BigEndian(startup.AsSpan(4, 4).ToArray());
+                        startup = len.Concat(await ReadExact(c, BinaryPrimitives.ReadInt32BigEndian(len) - 4)).ToArray();
+                        int code = BinaryPrimitives.ReadInt32BigEndian(startup.AsSpan(4));
                         if (code != 80877103 && code != 80877104) break;
                         await c.WriteAsync(new[] { (byte)'N' });
                     }
@@ -64,7 +65,7 @@ namespace SqlRewriteProxy
                     while (true)
                     {
                         var head = await ReadExact(c, 5);
-                        var body = await ReadExact(c, BigEndian(head.AsSpan(1, 4).ToArray()) - 4);
+                        var body = await ReadExact(c, BinaryPrimitives.ReadInt32BigEndian(head.AsSpan(1)) - 4);
                         if (head[0] == 'Q') body = Zero(Rewrite(Text(body, 0, out _)));
                         else if (head[0] == 'P')
                         {
@@ -72,7 +73,8 @@ namespace SqlRewriteProxy
                             string sql = Text(body, next, out int rest);
                             body = Zero(name).Concat(Zero(Rewrite(sql))).Concat(body.Skip(rest)).ToArray();
                         }
-                        await s.WriteAsync(new[] { head[0] }.Concat(BigEndianBytes(body.Length + 4)).Concat(body).ToArray());
+                        BinaryPrimitives.WriteInt32BigEndian(head.AsSpan(1), body.Length + 4);
+                        await s.WriteAsync(head.Concat(body).ToArray());
                         if (head[0] == 'X') break;
                     }
                     await back;
@@ -89,10 +91,6 @@ namespace SqlRewriteProxy
         }
 
         private static byte[] Zero(string text) => Encoding.UTF8.GetBytes(text).Append((byte)0).ToArray();
-
-        private static int BigEndian(byte[] b) => (b[0] << 24) | (b[1] << 16) | (b[2] << 8) | b[3];
-
-        private static byte[] BigEndianBytes(int n) => new[] { (byte)(n >> 24), (byte)(n >> 16), (byte)(n >> 8), (byte)n };
 
         private static async Task<byte[]> ReadExact(Stream s, int n)
         {

@@ -22,8 +22,9 @@ namespace DataClient
         {
             var list_robots = new Dictionary<int, string>
             {
-                { 1, "RU6"}, { 2, "RU7"}, { vdp, "RUK"},
+                { 1, "RU6"}, { 2, "RU7"},
             };
+            list_robots.TryAdd(vdp, "RUK");
             if (analogs == null) 
                 analogs = JsonConvert.DeserializeObject<ConfAnalog[]>(File.ReadAllText($"{confDir}/analog_list_vdp1.json"));
             if (list_robots.ContainsKey(vdp) && analogs != null)

@@ -127,10 +127,14 @@ namespace DataClient
 
         public bool Connect()
         {
-            if (socket == null) socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            for (int i = 0; !socket.Connected && i <= RetryCount; i++)
-                try { socket.Connect(Ip, Port); } catch { }
-            return socket.Connected;
+            // A closed socket, or one whose connect failed, can't connect again: each try takes a new one.
+            for (int i = 0; !Connected() && i <= RetryCount; i++)
+            {
+                socket?.Close();
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                try { socket.Connect(Ip, Port); } catch { if (i < RetryCount) System.Threading.Thread.Sleep((int)(RetryInterval * 1000)); }
+            }
+            return Connected();
         }
 
         public bool Connected() => socket != null && socket.Connected;
@@ -144,6 +148,9 @@ namespace DataClient
         {
             var buff = new byte[0x100000];
             var n = socket.Receive(buff);
+            // The reply has no length: the segments that follow within 100 ms belong to it.
+            while (n < buff.Length && socket.Poll(100000, SelectMode.SelectRead) && socket.Available > 0)
+                n += socket.Receive(buff, n, buff.Length - n, SocketFlags.None);
             return buff.AsSpan(0, n).ToArray();
         }
         // Если нету ограничения, то передаётся число с длиной.

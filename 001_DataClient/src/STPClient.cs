@@ -31,9 +31,10 @@ namespace DataClient
         public TechCycle[] GetTechCyclesList(int vdp, DateTime tS, DateTime tE)
         {
             if (UseServer == -1) return Array.Empty<TechCycle>();
+            // Each month of the range has its own file.
             return tS >= tE ? Array.Empty<TechCycle>() :
-                NETClient.Full_By_Name($@"TECH_C4\VDP{vdp}\VDP{vdp}_P{tE.Year}{tE.Month:D2}.T_C")
-                .Skip(32)
+                Enumerable.Range(0, (tE.Year - tS.Year) * 12 + tE.Month - tS.Month + 1).Select(m => tS.AddMonths(m))
+                .SelectMany(d => NETClient.Full_By_Name($@"TECH_C4\VDP{vdp}\VDP{vdp}_P{d.Year}{d.Month:D2}.T_C").Skip(32))
                 .ToArray() is byte[] arr && arr.Length > 0 && arr.Length % 9 == 0
                 ? ByteConverter.BytesToTechcycles(arr) is TechCycle[] techCycles
                 ? Array.FindAll(techCycles, (x) => x != null && tS < x.start && x.start < tE)

@@ -2,6 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using DataClient;
 using DataClient.Struct;
 
@@ -42,6 +47,10 @@ public class DataClientJobTests
         Assert.Equal(new[] { "T1", "I1" }, analogs.Select(a => a.Item1.name));
         Assert.Equal(new double?[] { 100, 110, 120 }, analogs[0].Item2.Select(a => a.value));
         Assert.All(analogs[1].Item2, a => Assert.Null(a.value));
+
+        // A range over two months reads both months' files.
+        Assert.Equal(new[] { new DateTime(2020, 6, 10, 8, 0, 0), day.AddHours(1), day.AddHours(5) },
+            stp.GetTechCyclesList(3, new DateTime(2020, 6, 1), day.AddHours(6)).Select(c => c.start));
     }
 
     [Fact]
@@ -61,6 +70,34 @@ public class DataClientJobTests
         Assert.Equal(("17-3", "ВТ3-1", 2223), (pasport.nplav.TrimEnd('\0'), pasport.splav.TrimEnd('\0'), pasport.PaspByte?.Length));
         Assert.Equal(32, net.Full_By_Name("missing.file").Length);
         net.Close();
+
+        Assert.True(net.Connect());
+        Assert.StartsWith("STP TCP Server", net.Full_Version());
+        net.Close();
+    }
+
+    [Fact]
+    public void ReplySplitOverSegmentsIsReadWhole()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var server = Task.Run(() =>
+        {
+            using var client = listener.AcceptTcpClient();
+            var stream = client.GetStream();
+            stream.ReadExactly(new byte[4 + "2020".Length]);
+            stream.Write(Encoding.ASCII.GetBytes("a.pasp,"));
+            Thread.Sleep(30);
+            stream.Write(Encoding.ASCII.GetBytes("b.pasp,"));
+            Thread.Sleep(300);
+        });
+        var net = new NETClient() { Ip = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port };
+        Assert.True(net.Connect());
+
+        Assert.Equal(new[] { "a.pasp", "b.pasp" }, net.Full_Dir_Browse("2020"));
+        net.Close();
+        server.Wait();
+        listener.Stop();
     }
 }
 
@@ -171,12 +208,16 @@ public class DecodingTests
             "[END_VDC_COLLECTION]\nRU9=x\n@(ДАТ) 9 9 skip s m 0 - 1 - 0 - 1\n" +
             "RUK=x\n@(ТЭП) 2 4294967295 U s V 0 - 80 - 0 - 1 @(СТ) 1 3 I s A -5 - 50.5 - 2 - 0.1 1 @(ДИС) 3 5 D s - 0 - 1 - 0 - 1 @(ДАТ) 0 0 short\n");
 
-        var analogs = Configuration.InitAnalogList(dir, new[] { 4 })[4];
+        File.WriteAllText(Path.Combine(dir, "vdc1_sensors.conf"), "[END_VDC_COLLECTION]\nRU6=x\n@(ДАТ) 5 5 T s C 0 - 1 - 0 - 1\n");
+
+        var all = Configuration.InitAnalogList(dir, new[] { 1, 4 });
+        var analogs = all[4];
 
         Assert.Equal(new[] { (0x21, "I"), (0x42, "U"), (0x83, "D") }, analogs.Select(a => (a.id, a.name)));
         Assert.Equal((-5.0, 50.5, 2.0, 0.1, true), (analogs[0].min, analogs[0].max, analogs[0].zero, analogs[0].mul, analogs[0].logarithm));
         Assert.Equal(new[] { 3 }, analogs[0].byteId);
         Assert.Null(analogs[1].byteId);
         Assert.False(analogs[2].logarithm);
+        Assert.Equal(new[] { "T" }, all[1].Select(a => a.name));
     }
 }

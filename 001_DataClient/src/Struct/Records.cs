@@ -48,8 +48,8 @@ namespace DataClient.Struct
                 pasport.dkr = BitConverter.ToUInt16(raw, 122);                        // вес корки
                 pasport.nkon = Encoding.GetEncoding(866).GetString(raw.AsSpan(126, 17).ToArray()); // дата и время конца плавки
                 pasport.pos = Encoding.GetEncoding(866).GetString(raw.AsSpan(143, 3).ToArray());   // характер поверхности
-                pasport.ukaz = Encoding.GetEncoding(866).GetString(raw.AsSpan(146, 526).ToArray()); // указатели браков, девиаций, комментарии по плавкам
-                pasport.zakaz = Encoding.GetEncoding(866).GetString(raw.AsSpan(671, 7).ToArray());  // номер заказа 
+                pasport.ukaz = Encoding.GetEncoding(866).GetString(raw.AsSpan(146, 525).ToArray()); // указатели браков, девиаций, комментарии по плавкам
+                pasport.zakaz = Encoding.GetEncoding(866).GetString(raw.AsSpan(671, 6).ToArray());  // номер заказа 
                 pasport.kat = Encoding.GetEncoding(866).GetString(raw.AsSpan(677, 3).ToArray());   // категория 
                 pasport.pril = Encoding.GetEncoding(1251).GetString(raw.AsSpan(680, 1024).ToArray());  // приложение к паспорту 
                 pasport.rezerved = Encoding.GetEncoding(866).GetString(raw.AsSpan(1704, 519).ToArray()); // резерв

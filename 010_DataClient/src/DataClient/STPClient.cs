@@ -199,7 +199,7 @@ namespace DataClient
 
         #endregion
         /// <summary>
-        /// A file that cannot be read leaves the list empty. Failed entries are skipped, so the
+        /// A file that cannot be read or parsed, or holds no object, leaves the list empty. Failed entries are skipped, so the
         /// other entries still load.
         /// </summary>
         private void Config()
@@ -214,7 +214,16 @@ namespace DataClient
                 log.Warn(ex, "Can't read config file from " + confDir + ".");
                 return;
             }
-            var configjson = (JObject)JsonConvert.DeserializeObject(conf);
+            JObject configjson;
+            try
+            {
+                configjson = JsonConvert.DeserializeObject(conf) as JObject;
+            }
+            catch (JsonException ex)
+            {
+                log.Warn(ex, "Can't parse config file " + confDir + ".");
+                return;
+            }
             // Only a non-empty "servers" array is accepted.
             if (configjson == null || !configjson.HasValues || configjson["servers"] == null || !configjson["servers"].HasValues || configjson["servers"].Type != JTokenType.Array)
             {

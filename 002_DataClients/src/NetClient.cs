@@ -120,8 +120,9 @@ namespace DataClients
 
                 // Marks: 0x01 is a data packet, 0x02 is the count of packets announced, 0x03 means
                 // the server is busy so wait and read the mark again, and 0x00 or 0xFF ends the
-                // exchange.
-                while (mark != 255)
+                // exchange. A fixed-size single reply ends after its packet; other replies end
+                // only through the 0x00 or 0xFF cases, where the packets are counted.
+                while (mark != 255 || isSizeKnown)
                 {
                     switch (mark)
                     {
@@ -177,11 +178,12 @@ namespace DataClients
             {
                 Console.WriteLine(e.Message);
                 Console.WriteLine(e.StackTrace);
-                return result.ToArray();
+                throw;
             }
             finally
             {
                 if (Socket.Connected) Socket.Disconnect(false);
+                Socket.Close();
             }
         }
 
@@ -200,14 +202,12 @@ namespace DataClients
             {
                 Console.WriteLine(e.Message);
                 Console.WriteLine(e.StackTrace);
-                // 0xFF on failure doubles as the end mark, so a read error ends the mark loop.
-                return 0xFF;
+                throw;
             }
         }
         /// <summary>
         /// Keeps receiving until the requested number of bytes has arrived. Every partial receive
-        /// resets the retry budget to 5, and only empty receives use it up. On failure it returns
-        /// an empty array instead of throwing.
+        /// resets the retry budget to 5, and only empty receives use it up. On failure it throws.
         /// </summary>
         private Byte[] SocketReadBytes(ref Socket socket, UInt32 length)
         {
@@ -234,6 +234,7 @@ namespace DataClients
                         }
                         repeat--;
                         Thread.Sleep(5);
+                        continue;
                     }
                     result.AddRange(buffer);
                     return result.ToArray();
@@ -244,7 +245,7 @@ namespace DataClients
             {
                 Console.WriteLine(e.Message);
                 Console.WriteLine(e.StackTrace);
-                return new byte[] { };
+                throw;
             }
         }
     }

@@ -35,7 +35,10 @@ namespace DataClients
         #region ===== Methods for check connection =====
         public Boolean CheckConnection()
         {
-            Byte[][] result = netClient.SocketWork(NetClient.Cmd.version, "");
+            Byte[][] result;
+            // A failed exchange throws: the server is not reachable.
+            try { result = netClient.SocketWork(NetClient.Cmd.version, ""); }
+            catch { return false; }
             if (result.Length < 1) return false;
 
             // Code page 866 is not available in .NET Standard until the CodePages provider is
@@ -205,8 +208,9 @@ namespace DataClients
                         continue;
                     }
                     // The first cycle at or after end closes the current period, and the scan of
-                    // that day stops. Later days are still fetched until current passes end.
-                    if (item.start >= end)
+                    // that day stops. Later days are still fetched until current passes end, but
+                    // once the period is closed their cycles add nothing.
+                    if (item.start >= end && previosTechCycle.start < end)
                     {
                         previosTechCycle.end = item.start;
                         result.Add(previosTechCycle);

@@ -29,7 +29,10 @@ namespace Korp90TimePasport
                     if (check) Thread.Sleep(loopTime);
                 }
                 Console.WriteLine("Check date: " + fromDate.ToString("yyyy.MM.dd"));
-                (string name, string login)[] arr = sTPClient.GetListPasport(fromDate);
+                (string name, string login)[] arr;
+                // A listing that fails is asked for again, the same day, once both sides answer.
+                try { arr = sTPClient.GetListPasport(fromDate); }
+                catch { continue; }
                 foreach ((string name, string login) in arr)
                 {
                     // Names without a dash are skipped because the numeric part is taken from the

@@ -8,10 +8,9 @@ namespace SupportClasses
 
 
         /// <summary>
-        /// Only levels listed here are printed; with this default set, fatal and error messages are
-        /// filtered out.
+        /// Only levels listed here are printed; by default all of them.
         /// </summary>
-        public static Level[] show = { Level.info, Level.warning, Level.debug };
+        public static Level[] show = { Level.fatal, Level.error, Level.info, Level.warning, Level.debug };
 
         public enum Level
         {

@@ -90,16 +90,18 @@ namespace RecorderServer
             var reply = new List<byte>();
             switch (code)
             {
-                case 0x00: // version: one packet with no mark before it
+                case 0x00: // version: one packet with no mark before it, then 0x00
                     reply.AddRange(Packet(cp866.GetBytes(Version())).Skip(1));
+                    reply.Add(0x00);
                     break;
                 case 0x04: // pasp_download: 0x01 and the stored passport
                     var pasp = ReadFile(val);
                     if (pasp != null) { reply.Add(0x01); reply.AddRange(pasp); }
                     break;
-                case 0x15: // download_nh: the packet count, the packets
+                case 0x15: // download_nh: the packet count, the packets; 0x00 for no file
                     var file = ReadFile(val);
-                    if (file != null)
+                    if (file == null) reply.Add(0x00);
+                    else
                     {
                         var chunks = file.Chunk(8192).ToArray();
                         reply.Add(0x02);

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using DataClients;
 using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Tar;
@@ -115,12 +118,57 @@ public class DataClientsJobTests
         Assert.False(new STPClient(new NetClient("127.0.0.1", 1), new FileClient(archive)).CheckConnection());
     }
 
+    // A server of one connection: it reads the 10-byte command, writes the reply and closes.
+    private static int Serve(params byte[][] reply)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Task.Run(() =>
+        {
+            using (var client = listener.AcceptTcpClient())
+            {
+                client.GetStream().ReadExactly(new byte[10]);
+                client.GetStream().Write(reply.SelectMany(r => r).ToArray());
+            }
+            listener.Stop();
+        });
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
     [Fact]
-    public void TechCyclesOfTheSameOperationMerge()
+    public void IncompleteTransfersThrow()
+    {
+        byte[] packet = { 0x01, 4, 0, 0, 0, 1, 2, 3, 4 };
+        // Two packets announced, one sent, then the end mark.
+        Assert.ThrowsAny<Exception>(() => new NetClient("127.0.0.1", Serve(new byte[] { 0x02, 2, 0, 0, 0 }, packet, new byte[] { 0xFF })).SocketWork(NetClient.Cmd.download_nh, "x"));
+        // The connection closes where the next mark should be.
+        Assert.ThrowsAny<Exception>(() => new NetClient("127.0.0.1", Serve(new byte[] { 0x02, 1, 0, 0, 0 }, packet)).SocketWork(NetClient.Cmd.download_nh, "x"));
+        // The connection closes inside the passport.
+        var head = new byte[16];
+        head[15] = 1;
+        Assert.ThrowsAny<Exception>(() => new NetClient("127.0.0.1", Serve(new byte[] { 0x01 }, head, new byte[100])).SocketWork(NetClient.Cmd.pasp_download, "x"));
+        Assert.ThrowsAny<Exception>(() => new STP.NetClient("127.0.0.1", Serve(new byte[] { 0x02, 4, 0, 0, 0 }, packet)).SocketWork(STP.NetClient.Cmd.download_nh, "x"));
+    }
+
+    [Fact]
+    public void ErrorsAreLoggedByDefault()
+    {
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        Logger.Add("furnace lost", Logger.Level.error);
+        Console.SetOut(console);
+
+        Assert.Contains("\tfurnace lost", output.ToString());
+    }
+
+    [Fact]
+    public void TechCyclesOfTheSameOperationMergeAndEndAtTheFirstCycleAfterTheRange()
     {
         var day = new DateTime(2019, 2, 10);
         Pack(day, 8, "20190210.083", string.Join("", new[] { (10, 1), (10, 2), (12, 3), (1, 5) }
             .Select(c => $"{c.Item1}\t0\t{Unix(day.AddHours(c.Item2))}\n")), false);
+        Pack(day.AddDays(1), 8, "20190211.083", $"10\t0\t{Unix(day.AddHours(26))}\n", false);
 
         var cycles = Client().GetTechCycle(day, day.AddHours(4), 8);
 

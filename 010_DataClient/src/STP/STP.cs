@@ -63,7 +63,7 @@ namespace STP
 
         /// <summary>
         /// Opens a new connection per call, sends one command and collects the framed reply.
-        /// Blocking operations time out after 5 seconds.
+        /// Blocking operations time out after 5 seconds; a failed transfer throws.
         /// </summary>
         public byte[] SocketWork(Cmd code, string val = "")
         {
@@ -131,8 +131,7 @@ namespace STP
                         case 0x03:
                             Thread.Sleep(3000);
                             break;
-                        // A 0x00 marker (or a failed marker read, which yields 0) ends the
-                        // transfer with whatever was collected.
+                        // A 0x00 marker ends the transfer with whatever was collected.
                         case 0x0:
                             if (!is_full_packget)
                                 throw new Exception("Can't catch all packeges.");
@@ -159,7 +158,7 @@ namespace STP
             {
                 Console.WriteLine(ex.Message);
                 Console.WriteLine(ex.StackTrace);
-                return rx.ToArray();
+                throw;
             }
             finally
             {
@@ -170,7 +169,7 @@ namespace STP
         }
 
         /// <summary>
-        /// Returns 0 on any failure, which the reply loop reads as an end marker.
+        /// Throws on any failure, so the transfer fails.
         /// </summary>
         private byte SocketReadByte(ref Socket socket)
         {
@@ -186,13 +185,13 @@ namespace STP
             {
                 Console.WriteLine(ex.Message);
                 Console.WriteLine(ex.StackTrace);
-                return 0;
+                throw;
             }
         }
 
         /// <summary>
-        /// Reads exactly length bytes in chunks of up to 8192; a closed connection or timeout gives
-        /// an empty array instead of a partial one.
+        /// Reads exactly length bytes in chunks of up to 8192; a closed connection or timeout
+        /// throws.
         /// </summary>
         private byte[] SocketReadBytes(ref Socket socket, uint length)
         {
@@ -224,7 +223,7 @@ namespace STP
             {
                 Console.WriteLine(ex.Message);
                 Console.WriteLine(ex.StackTrace);
-                return new byte[0];
+                throw;
             }
         }
     }

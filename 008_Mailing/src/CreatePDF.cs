@@ -118,7 +118,7 @@ namespace Mailing
                     for (int k = 0; k < works.Count; k++)
                     {
                         row = table.AddRow();
-                        row.HeadingFormat = true;
+                        row.HeadingFormat = false;
                         row.VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Center;
                         if (k == 0)
                         {
@@ -142,7 +142,7 @@ namespace Mailing
                             if (works.Count > 1) row.Cells[0].MergeDown = works.Count - 1;
                         }
                         row = table.AddRow();
-                        row.HeadingFormat = true;
+                        row.HeadingFormat = false;
                         row.VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Center;
                         if (works.Count / 2 == k && works.Count % 2 == 1)
                         {

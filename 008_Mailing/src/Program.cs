@@ -10,7 +10,8 @@ namespace Mailing
     {
         static void Main(string[] args)
         {
-            if (args.Length < 1)
+            // The mode and the recipient list at least.
+            if (args.Length < 2)
             {
                 Console.WriteLine("Need params.");
                 return;

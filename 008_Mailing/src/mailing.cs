@@ -17,7 +17,7 @@ namespace Mailing
 
         public static void SendMail(MailAddress to, string file)
         {
-            MailMessage mes = new MailMessage(From, to)
+            using MailMessage mes = new MailMessage(From, to)
             {
                 Subject = Subject,
                 Body = Body
@@ -30,7 +30,7 @@ namespace Mailing
 
         public static void SendMailNTC1(MailAddress to, string file)
         {
-            MailMessage mes = new MailMessage(From, to)
+            using MailMessage mes = new MailMessage(From, to)
             {
                 Subject = "Список плавок с низской скоростью штока",
                 Body = "Еженедельная рассылка списка плавок с низкой скоростью штока."

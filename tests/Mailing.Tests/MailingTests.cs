@@ -101,6 +101,33 @@ public class MailingJobTests : IDisposable
     }
 }
 
+public class SZOReportTests
+{
+    [Fact]
+    public void ATableLongerThanAPageRepeatsOnlyItsHeading()
+    {
+        var fonts = "/usr/share/fonts/truetype/liberation/LiberationSerif-";
+        foreach (var (from, to) in new[] { ("Regular", "times"), ("Bold", "timesbd"), ("Italic", "timesi"), ("BoldItalic", "timesbi") })
+            File.Copy(fonts + from + ".ttf", to + ".ttf", true);
+        var day = new DateTime(2001, 1, 1);
+        var works = Enumerable.Range(0, 40).Select(h => new SZOWork
+        {
+            tc = new TechCycle { index = TechCycle.Operation.cool_plav, start = day.AddMinutes(30 * h), end = day.AddMinutes(30 * h + 30) },
+            tStart = day.AddMinutes(30 * h),
+            tEnd = day.AddMinutes(30 * h + 20),
+        }).ToList();
+
+        CreatePDF.PDFSZO(new List<List<SZOWork>> { works }, day);
+
+        var pdf = Path.Combine(Directory.GetCurrentDirectory(), "SZO", "2001-01-01.pdf");
+        var pages = Process.Start(new ProcessStartInfo("pdftotext", $"{pdf} -") { RedirectStandardOutput = true }).StandardOutput.ReadToEnd()
+            .Split('\f').Where(p => p.Trim().Length > 0).ToArray();
+        Assert.Equal(2, pages.Length);
+        Assert.All(pages, p => Assert.Single(p.Split('\n'), l => l == "Начало тех. цикла"));
+        Assert.Single(pages.SelectMany(p => p.Split('\n')), l => l == "2001.01.01 00:00:00");
+    }
+}
+
 public class SZOWorksTests
 {
     private static readonly DateTime Day = new DateTime(2019, 3, 1);

@@ -94,7 +94,7 @@ namespace DataClient
         public double RetryInterval { get; set; } = 0.5;
         public byte[] CreateCode(uint code, string val = null, byte[] prefix = null, byte[] postfix = null)
         {
-            int headerSize = 4;
+            int headerSize = 8;
             byte[] valBytes = null, sendByte;
             int varSize = 0, sendSize = headerSize; ;
 
@@ -126,8 +126,8 @@ namespace DataClient
                 Array.Copy(postfix, 0, sendByte, sendSize, postfix.Length);
                 sendSize += postfix.Length;
             }
-            Array.Copy(BitConverter.GetBytes(sendSize), 0, sendByte, 0, 4);
-            Array.Copy(BitConverter.GetBytes(val != null ? (code | (uint)Code.by_name) : code), 0, sendByte, 4, 4);
+            Array.Copy(BitConverter.GetBytes(sendByte.Length), 0, sendByte, 0, 4);
+            Array.Copy(BitConverter.GetBytes(code), 0, sendByte, 4, 4);
             return sendByte;
         }
 
@@ -190,8 +190,11 @@ namespace DataClient
         {
             int length = ReceiveInt();
             if (length <= sizeof(int))
-                return null;
-            return ReceiveBytes((uint)(length - sizeof(int)));
+                return new byte[0];
+            // The length is known: the reply is read whole, over as many segments as it takes.
+            var received = new byte[length - sizeof(int)];
+            netStream.ReadExactly(received);
+            return received;
         }
 
         public byte[] ReceiveBytes(uint size)
@@ -211,7 +214,7 @@ namespace DataClient
             if (netStream.CanRead)
             {
                 form.dataBuffer = new byte[8];
-                netStream.Read(form.dataBuffer, 0, form.dataBuffer.Length);
+                netStream.ReadExactly(form.dataBuffer, 0, form.dataBuffer.Length);
                 received = BitConverter.ToInt32(form.dataBuffer, 4);
             }
             return received;
@@ -219,7 +222,7 @@ namespace DataClient
 
         public byte[] Full_Download_NH(DateTime date, int vdp, int idx)
         {
-            byte[] send = CreateCode((uint)Code.download_nh);
+            byte[] send = CreateCode((uint)Code.download_nh, postfix: new byte[20]);
             Array.Copy(BitConverter.GetBytes(date.Year), 0, send, 8, 4);
             Array.Copy(BitConverter.GetBytes(date.Month), 0, send, 12, 4);
             Array.Copy(BitConverter.GetBytes(date.Day), 0, send, 16, 4);
@@ -230,7 +233,7 @@ namespace DataClient
         }
         public byte[] Full_Download(DateTime date, int vdp, int idx)
         {
-            byte[] send = CreateCode((uint)Code.download);
+            byte[] send = CreateCode((uint)Code.download, postfix: new byte[20]);
             Array.Copy(BitConverter.GetBytes(date.Year), 0, send, 8, 4);
             Array.Copy(BitConverter.GetBytes(date.Month), 0, send, 12, 4);
             Array.Copy(BitConverter.GetBytes(date.Day), 0, send, 16, 4);
@@ -242,7 +245,7 @@ namespace DataClient
         public byte[] Full_By_Name(string val) => SendBytes(CreateCode((uint)Code.TCP_COM_FILE_LIST, val)) ? ReceiveBytes() : null;
         public string[] Full_Dir_Browse(string dir = "")
         {
-            byte[] send = CreateCode((uint)Code.dir_browse);
+            byte[] send = CreateCode((uint)Code.dir_browse, postfix: new byte[4 + dir.Length]);
             string[] res = null;
             Array.Copy(BitConverter.GetBytes(dir.Length), 0, send, 8, 4);
             if (dir.Length > 0)

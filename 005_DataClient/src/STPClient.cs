@@ -58,6 +58,9 @@ namespace DataClient
 
                 SaveServerToFile(servers);                
                 _serverData.server = servers;
+                // Entries after id move down one place; the server in use goes with them.
+                if (id < UseServer) UseServer--;
+                else if (id == UseServer) UseServer = -1;
                 return true;
             }
             return false;

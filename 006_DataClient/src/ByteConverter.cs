@@ -28,7 +28,7 @@ namespace DataClient
         public static (DateTime, byte?[])[] BytesToTimeLine(byte[] arr, DateTime date)
         {
             uint size = BitConverter.ToUInt32(arr, 0);
-            var cycles = arr.GetSubArray(4 + 8, (int)size);
+            var cycles = arr.GetSubArray(4 + 8, (int)size * 5);
             var tc = new TechCycle[size];
             var question = 0;
             for (int i = 0; i < size; i++) 
@@ -43,7 +43,7 @@ namespace DataClient
                 for (int i = 0; i < size; i++)
                 {
                     result[i].Item1 = date.AddSeconds(tc[i].start.TimeOfDay.TotalSeconds);
-                    result[i].Item2 = arr.GetSubArray(8 + 4 + (int)(size * 5), i * 40, 40).Select((v) => (byte?)v).ToArray();
+                    result[i].Item2 = arr.GetSubArray(8 + 4 + (int)(size * 5) + i * 40, 40).Select((v) => (byte?)v).ToArray();
                 }
             }
             else

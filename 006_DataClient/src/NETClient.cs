@@ -166,8 +166,9 @@ namespace DataClient
             }
             for (int i = 0; i < retryCount; i++)
             {
+                Close();
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                socket.Connect(ip, port);
+                try { socket.Connect(ip, port); } catch { }
                 if (!Connected())
                     System.Threading.Thread.Sleep((int)(retryInterval * 1000));
                 else
@@ -212,9 +213,8 @@ namespace DataClient
         {
             if (socket == null)
                 return;
-            if (!socket.Connected)
-                return;
-            socket.Shutdown(SocketShutdown.Both);
+            if (socket.Connected)
+                socket.Shutdown(SocketShutdown.Both);
             socket.Close();
         }
 
@@ -273,7 +273,11 @@ namespace DataClient
                     if (data == buffPart.Length)
                         Array.Resize(ref buffPart, checked((int)Math.Min((long)size, (long)buffPart.Length * 2)));
                     socket.ReceiveTimeout = TIMEOUT;
-                    data += socket.Receive(buffPart, data, buffPart.Length - data, SocketFlags.None);
+                    var n = socket.Receive(buffPart, data, buffPart.Length - data, SocketFlags.None);
+                    // Nothing more comes once the server has closed the connection.
+                    if (n == 0)
+                        throw new SocketException((int)SocketError.ConnectionReset);
+                    data += n;
                 }
                 START = true;
                 return buffPart;
@@ -292,14 +296,14 @@ namespace DataClient
 
         public byte[] Full_Download_NH(DateTime date, int vdp, int idx)
         {
-            var stringMessage = date.ToString("['dd.MM.yyyy ']'['" + idx + ' ' + vdp + "']");
+            var stringMessage = date.ToString("'['dd.MM.yyyy' ]['") + idx + ' ' + vdp + "]";
             return SendAndReceive(Code.download_nh, stringMessage);
         }
 
         public byte[] Full_Download(DateTime date, int vdp, int idx)
         {
             Close();
-            var stringMessage = date.ToString("['dd.MM.yyyy ']'['" + idx + ' ' + vdp + "");
+            var stringMessage = date.ToString("'['dd.MM.yyyy' ]['") + idx + ' ' + vdp + "]";
 
             return SendAndReceive(Code.download, stringMessage);
         }

@@ -18,6 +18,8 @@ namespace DataClient
         private NETClient client;
         private List<server> listServers = new List<server>();
         private int useServer = 0;
+        // The configuration file this client reads and saves its servers to.
+        private string conf;
 #nullable enable
         Dictionary<int, ConfAnalog[]>? analogConf = null;
 
@@ -30,12 +32,11 @@ namespace DataClient
 
         private void Configure()
         {
-            string conf;
             if (useServer == 1)
                 conf = "stp_client_2.conf";
             else
                 conf = "stp_client_264.conf";
-            StreamReader file = new StreamReader(conf);
+            using StreamReader file = new StreamReader(conf);
             var js = file.ReadToEnd();
             listServers = JsonConvert.DeserializeObject<List<server>>(js);
         }
@@ -46,7 +47,7 @@ namespace DataClient
                 return false;
             listServers.Add(new server(name, ip, port, dir));
             var js = JsonConvert.SerializeObject(listServers);
-            File.WriteAllText("stp_client_2.conf", js);
+            File.WriteAllText(conf, js);
             return true;
         }
 
@@ -54,13 +55,15 @@ namespace DataClient
         {
             if (id == useServer)
                 return false;
-            string[] lines = File.ReadAllLines("stp_client_2.conf");
             try
             {
-                var str = lines[id];
                 listServers.RemoveAt(id);
             }
             catch (Exception e) { return false; }
+            File.WriteAllText(conf, JsonConvert.SerializeObject(listServers));
+            // Entries after id move down one place; the server in use goes with them.
+            if (id < useServer)
+                useServer--;
             return true;
         }
 
@@ -68,13 +71,14 @@ namespace DataClient
         {
 
             var streamArr = new List<Byte>();
-            for (var dt = tS; dt <= tE; dt = dt.AddMonths(1))
+            // Every month from tS's to tE's, whatever their days.
+            for (var dt = tS; dt.Year * 12 + dt.Month <= tE.Year * 12 + tE.Month; dt = dt.AddMonths(1))
             {
                 byte[] byteData = client.Full_Download(dt, vdp, vdp);
                 if (byteData == null) continue;
 
                 UInt32 size = BitConverter.ToUInt32(byteData, 0);
-                byte[] cuttedArr = byteData.GetSubArray(4 + 8, (int)size);
+                byte[] cuttedArr = byteData.GetSubArray(4 + 8, (int)size * 5);
 
                 for (int i = 0; i < size; i++)
                 {
@@ -103,7 +107,7 @@ namespace DataClient
             }
 
             var conf = analogConf[vdp];
-            for (var dt = tS; dt <= tE; dt = dt.AddMonths(1))
+            for (var dt = tS; dt.Year * 12 + dt.Month <= tE.Year * 12 + tE.Month; dt = dt.AddMonths(1))
             {
                 byte[] byteData = client.Full_Download(dt, vdp, vdp);
                 if (byteData == null) continue;
@@ -120,6 +124,7 @@ namespace DataClient
                             .Where(q => (int?)q.value is not null)
                             .ToArray();
                     var lnc = listAnalog.Count;
+                    var appended = false;
                     for (int c = 0; c < lnc; c++)
                     {
                         var lis = listAnalog[c];
@@ -127,8 +132,12 @@ namespace DataClient
                         {
                             listAnalog[c].Item2.AddRange(analog);
                             i += lis.Item1.byteId.Length - 1;
+                            appended = true;
                         }
                     }
+                    // An analog already in the list (an earlier month) only gets more values.
+                    if (appended)
+                        continue;
                     if (conf[i] is null)
                         continue;
                     if (conf[i].name == "Не определено")

@@ -58,27 +58,27 @@ namespace DataClient.Struct
             diam = BitConverter.ToUInt16(BytePasport, 4 + 2 + 4 + 8 + 3 + 3 + 2 * 2);
             prpl = BitConverter.ToUInt16(BytePasport, 4 + 2 + 4 + 8 + 3 + 3 + 3 * 2);
 
-            tin = Encoding.ASCII.GetString(BytePasport, 30 + 10);
-            dzap = Encoding.ASCII.GetString(BytePasport, 40 + 10);
+            tin = Encoding.ASCII.GetString(BytePasport, 30 + 10, 10);
+            dzap = Encoding.ASCII.GetString(BytePasport, 40 + 10, 10);
             dlog = BitConverter.ToInt16(BytePasport, 50 + 10);
             last = BitConverter.ToInt16(BytePasport, 52 + 10);
             dlper = BitConverter.ToInt16(BytePasport, 54 + 10);
 
 
-            nazn = Encoding.ASCII.GetString(BytePasport, 216 + 0 * 6);
+            nazn = Encoding.ASCII.GetString(BytePasport, 216 + 0 * 6, 6);
             kompl = BitConverter.ToUInt16(BytePasport, 216 + 1 * 6);
             izl = BitConverter.ToUInt16(BytePasport, 216 + 2 * 6);
             robm = BitConverter.ToSingle(BytePasport, 216 + 3 * 6);
             rizol = BitConverter.ToSingle(BytePasport, 216 + 4 * 6);
             dkr = BitConverter.ToUInt16(BytePasport, 216 + 5 * 6);
 
-            nkon = Encoding.ASCII.GetString(BytePasport, 216 + 3 * 6 + 4);
-            pos = Encoding.ASCII.GetString(BytePasport, 216 + 3 * 6 + 4 + 4);
+            nkon = Encoding.ASCII.GetString(BytePasport, 216 + 3 * 6 + 4, 4);
+            pos = Encoding.ASCII.GetString(BytePasport, 216 + 3 * 6 + 4 + 4, 8);
 
-            ukaz = Encoding.ASCII.GetString(BytePasport, 216 + 3 * 6 + 4 + 4 + 8);
-            zakaz = Encoding.ASCII.GetString(BytePasport, 216 + 3 * 6 + 4 + 4 + 8 + 4);
-            kat = Encoding.ASCII.GetString(BytePasport, 216 + 3 * 6 + 4 + 4 + 8 + 4 + 4);
-            pril = Encoding.ASCII.GetString(BytePasport, 216 + 3 * 6 + 4 + 4 + 8 + 4 + 4 + 4);
+            ukaz = Encoding.ASCII.GetString(BytePasport, 216 + 3 * 6 + 4 + 4 + 8, 4);
+            zakaz = Encoding.ASCII.GetString(BytePasport, 216 + 3 * 6 + 4 + 4 + 8 + 4, 4);
+            kat = Encoding.ASCII.GetString(BytePasport, 216 + 3 * 6 + 4 + 4 + 8 + 4 + 4, 4);
+            pril = Encoding.ASCII.GetString(BytePasport, 216 + 3 * 6 + 4 + 4 + 8 + 4 + 4 + 4, 4);
 
         }
     }

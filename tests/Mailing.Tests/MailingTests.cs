@@ -17,9 +17,7 @@ public class MailingJobTests : IDisposable
     public MailingJobTests()
     {
         Recorder.Start();
-        var fonts = "/usr/share/fonts/truetype/liberation/LiberationSerif-";
-        foreach (var (from, to) in new[] { ("Regular", "times"), ("Bold", "timesbd"), ("Italic", "timesi"), ("BoldItalic", "timesbi") })
-            File.Copy(fonts + from + ".ttf", Path.Combine(work, to + ".ttf"));
+        CopyFonts(work);
         File.WriteAllText(Path.Combine(work, "mail.list"), "boss@plant.example not-an-address\nOps@Plant.example boss@plant.example\n");
         // A mail server of its own on 127.0.0.2:25, writing what it receives into a Maildir.
         smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-m aiosmtpd -n -l 127.0.0.2:25 -c aiosmtpd.handlers.Mailbox {work}/box"));
@@ -28,6 +26,14 @@ public class MailingJobTests : IDisposable
             try { using (new System.Net.Sockets.TcpClient("127.0.0.2", 25)) break; }
             catch (System.Net.Sockets.SocketException) { System.Threading.Thread.Sleep(100); }
         }
+    }
+
+    // Liberation Serif as the Times New Roman files the report loads from its working folder.
+    internal static void CopyFonts(string dir)
+    {
+        var fonts = "/usr/share/fonts/truetype/liberation/LiberationSerif-";
+        foreach (var (from, to) in new[] { ("Regular", "times"), ("Bold", "timesbd"), ("Italic", "timesi"), ("BoldItalic", "timesbi") })
+            File.Copy(fonts + from + ".ttf", Path.Combine(dir, to + ".ttf"), true);
     }
 
     public void Dispose()
@@ -106,9 +112,7 @@ public class SZOReportTests
     [Fact]
     public void ATableLongerThanAPageRepeatsOnlyItsHeading()
     {
-        var fonts = "/usr/share/fonts/truetype/liberation/LiberationSerif-";
-        foreach (var (from, to) in new[] { ("Regular", "times"), ("Bold", "timesbd"), ("Italic", "timesi"), ("BoldItalic", "timesbi") })
-            File.Copy(fonts + from + ".ttf", to + ".ttf", true);
+        MailingJobTests.CopyFonts(Directory.GetCurrentDirectory());
         var day = new DateTime(2001, 1, 1);
         var works = Enumerable.Range(0, 40).Select(h => new SZOWork
         {

@@ -199,8 +199,8 @@ namespace DataClient
 
         #endregion
         /// <summary>
-        /// A file that cannot be read or parsed, or holds no object, leaves the list empty. Failed entries are skipped, so the
-        /// other entries still load.
+        /// A file that cannot be read or parsed, or holds no object, leaves the list empty. Failed
+        /// entries are skipped, so the other entries still load.
         /// </summary>
         private void Config()
         {

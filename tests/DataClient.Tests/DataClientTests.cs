@@ -12,7 +12,7 @@ using DataClient.Struct;
 
 public class DataClientJobTests
 {
-    private static readonly string ExampleConfig = Path.Combine(Recorder.Root, "001_DataClient", "example", "Config", "config.json");
+    private static readonly string ExampleConfig = Path.Combine(Recorder.Root, "DataClientExample", "Config", "config.json");
 
     public DataClientJobTests() => Recorder.Start();
 
@@ -21,7 +21,7 @@ public class DataClientJobTests
     {
         var info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Test2.dll"))
         {
-            WorkingDirectory = Path.Combine(Recorder.Root, "004_Test2", "src"),
+            WorkingDirectory = Path.Combine(Recorder.Root, "Test2"),
             RedirectStandardOutput = true,
         };
         using var p = Process.Start(info);

@@ -11,7 +11,7 @@ using Korp90TimePasport;
 
 /// <summary>
 /// Needs PostgreSQL on 127.0.0.1:5432 with role asutp and database ceh32 holding
-/// 009_Korp90TimePasport/db/schema.sql (.ci/run and README set it up). Starts the recorder
+/// Korp90TimePasport/db/schema.sql (.ci/run and README set it up). Starts the recorder
 /// stand-in, and the SQL rewriting proxy on 127.0.0.1:2639.
 /// </summary>
 public static class Db

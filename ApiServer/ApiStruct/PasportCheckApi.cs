@@ -2,6 +2,9 @@ using System;
 
 namespace ApiServer.ApiStruct
 {
+    /// <summary>
+    /// Request body asking whether a passport record exists.
+    /// </summary>
     public class PasportCheckApi
     {
         /// <summary>

@@ -1,5 +1,8 @@
 namespace ApiServer.ApiStruct
 {
+    /// <summary>
+    /// Server answer to a passport existence check.
+    /// </summary>
     public class PasportCheckClient
     {
         /// <summary>

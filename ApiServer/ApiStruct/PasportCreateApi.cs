@@ -2,6 +2,9 @@ using DataClient.Struct;
 
 namespace ApiServer.ApiStruct
 {
+    /// <summary>
+    /// Request body creating a passport record from Pasp.
+    /// </summary>
     public class PasportCreateApi
     {
         /// <summary>

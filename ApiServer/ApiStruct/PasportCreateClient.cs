@@ -1,5 +1,8 @@
 namespace ApiServer.ApiStruct
 {
+    /// <summary>
+    /// Server answer to a passport create request.
+    /// </summary>
     public class PasportCreateClient
     {
         /// <summary>

@@ -8,7 +8,7 @@ namespace DataClient
     /// <summary>
     /// The server's store of data files: Data/ under the working folder.
     /// </summary>
-    public static class DataOpreations
+    public static class DataOperations
     {
         private static string Folder => Path.Combine(Directory.GetCurrentDirectory(), "Data");
 

@@ -57,7 +57,7 @@ namespace ClientCollector
 
 								// The server is asked with the first argument as is, whatever the
 								// parsed Log and DateAndTime hold.
-								bool dataCheck = await Client.IsDataConatin(CUT[1]);
+								bool dataCheck = await Client.IsDataContain(CUT[1]);
 								Console.WriteLine(dataCheck);
 							}
 							else

@@ -32,12 +32,12 @@ namespace DataClient
             {
                 var oper = arr[0];
                 var year = (ushort)((arr[2] << 0) | (arr[1] << 8));
-                var mounth = (byte)(arr[3] & 0x0F);
+                var month = (byte)(arr[3] & 0x0F);
                 var day = (byte)((arr[3] >> 4) & 0x0F);
                 var hour = (byte)((arr[4] << 0) & 0x3F);
                 var minute = (byte)(arr[5] & 0x3F);
                 var index = (arr[4] >> 6) | ((arr[5] >> 6) << 2);
-                tb = new TechCycle() { Operation = (TechCycle.Oper)oper, start = new DateTime(year, mounth, day, hour, minute, 0), index = (sbyte)index };
+                tb = new TechCycle() { Operation = (TechCycle.Oper)oper, start = new DateTime(year, month, day, hour, minute, 0), index = (sbyte)index };
             }
             catch { }
             return tb;
@@ -49,16 +49,16 @@ namespace DataClient
             var lst = new System.Collections.Generic.List<(DateTime, byte?[])>();
             while (idx + 15 <= arr.Length)
             {
-                var mounth = arr[idx + 0];
+                var month = arr[idx + 0];
                 var day = arr[idx + 1];
                 var hour = arr[idx + 2];
-                var minut = arr[idx + 3];
+                var minute = arr[idx + 3];
                 var IdxAnalog = arr[idx + 4];
                 var arrVal = new byte?[10];
                 for (int j = 0; j < 10; j++)
                     arrVal[j] = arr[idx + j + 5] == 255 ? null : (byte?)arr[idx + j + 5];
                 idx += 15 + IdxAnalog;
-                lst.Add((new DateTime(date.Year, mounth, day, hour, minut, 0), arrVal));
+                lst.Add((new DateTime(date.Year, month, day, hour, minute, 0), arrVal));
             }
             return lst.ToArray();
         }

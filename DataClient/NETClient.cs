@@ -279,7 +279,7 @@ namespace DataClient
             return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
         }
 
-        public async Task<bool> IsDataConatin(string name)
+        public async Task<bool> IsDataContain(string name)
         {
             var answer = await Post("Data/check", new { Status = true, DateAndTime = DateTime.Now, Name = name });
             return answer.GetProperty("status").GetBoolean() && answer.GetProperty("exist").GetBoolean();

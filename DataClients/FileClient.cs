@@ -37,7 +37,7 @@ namespace DataClients
         {
             // Starts the temp directory check before any file lookup, because every read below
             // goes through that directory.
-            TempDir.StartCkeckDir();
+            TempDir.StartCheckDir();
             Dir = directory;
         }
 

@@ -19,7 +19,7 @@ namespace DataClients
         private FileClient fileClient;
         #endregion
 
-        #region ===== Contructors =====
+        #region ===== Constructors =====
         public STPClient()
         {
             netClient = new NetClient();
@@ -64,10 +64,10 @@ namespace DataClients
             Pasport pasp = new Pasport();
             List<Byte> barr = new List<byte>();
             int repeat = 0;
-            Boolean repaet_flag;
+            Boolean repeat_flag;
             do
             {
-                repaet_flag = false;
+                repeat_flag = false;
                 pasp = new Pasport();
                 barr = new List<byte>();
                 try
@@ -78,11 +78,11 @@ namespace DataClients
                 }
                 catch
                 {
-                    repaet_flag = true;
+                    repeat_flag = true;
                     repeat++;
                     Thread.Sleep(3000);
                 }
-            } while (repaet_flag && repeat < 3);
+            } while (repeat_flag && repeat < 3);
             return pasp;
         }
         /// <summary>
@@ -177,7 +177,7 @@ namespace DataClients
             DateTime current = start;
             var temp_data = new Byte[] { };
 
-            TechCycle previosTechCycle = new TechCycle()
+            TechCycle previousTechCycle = new TechCycle()
             {
                 start = start,
                 index = TechCycle.Operation.unloading_loading
@@ -191,7 +191,7 @@ namespace DataClients
             if (temp_data.Length != 0)
             {
                 TechCycle[] tmCycle = STPConverter.TechCycle(temp_data);
-                if (tmCycle.Length != 0) previosTechCycle = tmCycle.Last();
+                if (tmCycle.Length != 0) previousTechCycle = tmCycle.Last();
             }
             do
             {
@@ -204,30 +204,30 @@ namespace DataClients
                     // are never added on their own.
                     if (item.start <= start)
                     {
-                        previosTechCycle = item;
+                        previousTechCycle = item;
                         continue;
                     }
                     // The first cycle at or after end closes the current period, and the scan of
                     // that day stops. Later days are still fetched until current passes end, but
                     // once the period is closed their cycles add nothing.
-                    if (item.start >= end && previosTechCycle.start < end)
+                    if (item.start >= end && previousTechCycle.start < end)
                     {
-                        previosTechCycle.end = item.start;
-                        result.Add(previosTechCycle);
-                        previosTechCycle = item;
+                        previousTechCycle.end = item.start;
+                        result.Add(previousTechCycle);
+                        previousTechCycle = item;
                         break;
                     }
                     if (item.start > start && item.start < end)
                     {
-                        previosTechCycle.end = item.start;
+                        previousTechCycle.end = item.start;
                         // Consecutive periods with the same operation are merged by extending the
                         // end of the last one.
-                        if (result.Count > 0 && result[result.Count - 1].index == previosTechCycle.index)
+                        if (result.Count > 0 && result[result.Count - 1].index == previousTechCycle.index)
                         {
-                            result[result.Count - 1].end = previosTechCycle.end;
+                            result[result.Count - 1].end = previousTechCycle.end;
                         }
-                        else result.Add(previosTechCycle);
-                        previosTechCycle = item;
+                        else result.Add(previousTechCycle);
+                        previousTechCycle = item;
                     }
                 }
             } while (current <= end);
@@ -235,14 +235,14 @@ namespace DataClients
             // range.
             if (result.Count == 0)
             {
-                previosTechCycle.start = start;
-                previosTechCycle.end = end;
-                result.Add(previosTechCycle);
+                previousTechCycle.start = start;
+                previousTechCycle.end = end;
+                result.Add(previousTechCycle);
             }
             else if (result[result.Count - 1].end < end)
             {
-                previosTechCycle.end = end;
-                result.Add(previosTechCycle);
+                previousTechCycle.end = end;
+                result.Add(previousTechCycle);
             }
             return result;
         }

@@ -11,7 +11,7 @@ namespace SupportClasses
     {
         private static readonly HashSet<string> protect = new HashSet<string>();
 
-        public static void StartCkeckDir()
+        public static void StartCheckDir()
         {
             Directory.CreateDirectory(GetTempDirectory());
         }

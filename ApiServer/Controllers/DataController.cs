@@ -21,7 +21,7 @@ namespace ApiServer.Controllers
 
             if (!operation.Status) return new DataCreateClient() { Status = false };
 
-            if (DataOpreations.CreateData(operation.Name, operation.Struct, operation.DateAndTime))
+            if (DataOperations.CreateData(operation.Name, operation.Struct, operation.DateAndTime))
                 return new DataCreateClient() { Status = true };
 
             return new DataCreateClient() { Status = false };
@@ -36,7 +36,7 @@ namespace ApiServer.Controllers
 
             if (!operation.Status) return new DataCheckClient() { Status = false };
 
-            var exist = DataOpreations.Exists(operation.Name, out var dataSize);
+            var exist = DataOperations.Exists(operation.Name, out var dataSize);
 
             if (exist && dataSize == 0)
                 return new DataCheckClient() { Status = true, Exist = true };

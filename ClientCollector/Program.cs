@@ -11,24 +11,24 @@ namespace ClientCollector
 	{
 		static async Task Main(string[] args)
 		{
-			var CMD = Console.ReadLine();
+			var line = Console.ReadLine();
 			// Split on single spaces only: two spaces in a row give an empty element, so argument
 			// positions shift and the count check changes.
-			var CUT = CMD.Split(' ');
-			var Client = new NETClient();
+			var words = line.Split(' ');
+			var client = new NETClient();
 			while (true)
 			{
-				switch (CUT[0])
+				switch (words[0])
 				{
 					case "dataCheck":
 						{
 							// Only a command with at least one argument is sent to the server; a
 							// bare command prints "Notnull" instead.
-							if (CUT.Length > 1)
+							if (words.Length > 1)
 							{
 								string Log;
 								DateTime? DateAndTime;
-								if (CUT.Length == 1)
+								if (words.Length == 1)
 								{
 									Log = "null";
 									DateAndTime = null;
@@ -37,17 +37,17 @@ namespace ClientCollector
 								{
 									// Two or three words are accepted; four or more throw, and
 									// nothing in Main catches it, so the loop ends.
-									switch (CUT.Length)
+									switch (words.Length)
 									{
 										case 2:
 											Log = "null";
 											// With one argument that word must parse as a date, or
 											// DateTime.Parse throws before the server is asked.
-											DateAndTime = DateTime.Parse(CUT[1]);
+											DateAndTime = DateTime.Parse(words[1]);
 											break;
 										case 3:
-											Log = CUT[1];
-											DateAndTime = DateTime.Parse(CUT[2]);
+											Log = words[1];
+											DateAndTime = DateTime.Parse(words[2]);
 											break;
 										default:
 											throw new IndexOutOfRangeException();
@@ -57,7 +57,7 @@ namespace ClientCollector
 
 								// The server is asked with the first argument as is, whatever the
 								// parsed Log and DateAndTime hold.
-								bool dataCheck = await Client.IsDataContain(CUT[1]);
+								bool dataCheck = await client.IsDataContain(words[1]);
 								Console.WriteLine(dataCheck);
 							}
 							else
@@ -68,26 +68,26 @@ namespace ClientCollector
 						}
 					case "dataCreate":
 						{
-							if (CUT.Length > 1)
+							if (words.Length > 1)
 							{
 								string Log;
 								DateTime? DateAndTime;
-								if (CUT.Length == 1)
+								if (words.Length == 1)
 								{
 									Log = null;
 									DateAndTime = null;
 								}
 								else
 								{
-									switch (CUT.Length)
+									switch (words.Length)
 									{
 										case 2:
 											Log = null;
-											DateAndTime = DateTime.Parse(CUT[1]);
+											DateAndTime = DateTime.Parse(words[1]);
 											break;
 										case 3:
-											Log = CUT[1];
-											DateAndTime = DateTime.Parse(CUT[2]);
+											Log = words[1];
+											DateAndTime = DateTime.Parse(words[2]);
 											break;
 										default:
 											throw new IndexOutOfRangeException();
@@ -96,7 +96,7 @@ namespace ClientCollector
 								}
 
 
-								var dataCreate = await Client.CreateData(CUT[1]);
+								var dataCreate = await client.CreateData(words[1]);
 								Console.WriteLine(dataCreate);
 							}
 							else
@@ -107,26 +107,26 @@ namespace ClientCollector
 						}
 					case "pasportCheck":
 						{
-							if (CUT.Length > 1)
+							if (words.Length > 1)
 							{
 								string Log;
 								DateTime? DateAndTime;
-								if (CUT.Length == 1)
+								if (words.Length == 1)
 								{
 									Log = "null";
 									DateAndTime = null;
 								}
 								else
 								{
-									switch (CUT.Length)
+									switch (words.Length)
 									{
 										case 2:
 											Log = "null";
-											DateAndTime = DateTime.Parse(CUT[1]);
+											DateAndTime = DateTime.Parse(words[1]);
 											break;
 										case 3:
-											Log = CUT[1];
-											DateAndTime = DateTime.Parse(CUT[2]);
+											Log = words[1];
+											DateAndTime = DateTime.Parse(words[2]);
 											break;
 										default:
 											throw new IndexOutOfRangeException();
@@ -134,7 +134,7 @@ namespace ClientCollector
 
 								}
 
-								bool pasportCheck = await Client.CheckPasport(CUT[1]);
+								bool pasportCheck = await client.CheckPasport(words[1]);
 								Console.WriteLine(pasportCheck);
 							}
 							else
@@ -145,26 +145,26 @@ namespace ClientCollector
 						}
 					case "pasportCreate":
 						{
-							if (CUT.Length > 1)
+							if (words.Length > 1)
 							{
 								string Log;
 								DateTime? DateAndTime;
-								if (CUT.Length == 1)
+								if (words.Length == 1)
 								{
 									Log = null;
 									DateAndTime = null;
 								}
 								else
 								{
-									switch (CUT.Length)
+									switch (words.Length)
 									{
 										case 2:
 											Log = null;
-											DateAndTime = DateTime.Parse(CUT[1]);
+											DateAndTime = DateTime.Parse(words[1]);
 											break;
 										case 3:
-											Log = CUT[1];
-											DateAndTime = DateTime.Parse(CUT[2]);
+											Log = words[1];
+											DateAndTime = DateTime.Parse(words[2]);
 											break;
 										default:
 											throw new IndexOutOfRangeException();
@@ -174,10 +174,10 @@ namespace ClientCollector
 
 								// Every word after the command goes to Pasport in order, e.g.
 								// "pasportCreate a b" gives {"a", "b"}.
-								string[] s = new string[CUT.Length - 1];
+								string[] s = new string[words.Length - 1];
 								int i = 0;
 								int j = 0;
-								while(i< CUT.Length)
+								while(i< words.Length)
 								{
 									// Index 0 holds the command name, so copying starts at 1 and j
 									// trails i by one.
@@ -188,13 +188,13 @@ namespace ClientCollector
 									}    
 									else
 									{
-										s[j] = CUT[i];
+										s[j] = words[i];
 										j++;
 										i++;
 									}
 								}
-								Pasport NewPasp = new Pasport(s);
-								var pasportCreate = await Client.CreatePasport(NewPasp);
+								Pasport pasport = new Pasport(s);
+								var pasportCreate = await client.CreatePasport(pasport);
 								Console.WriteLine(pasportCreate);
 							}
 							else
@@ -211,9 +211,9 @@ namespace ClientCollector
 						}
 
 				}
-				CMD = Console.ReadLine();
+				line = Console.ReadLine();
 				// Console.ReadLine returns null at end of input, so Split would throw here.
-				CUT = CMD.Split(' ');
+				words = line.Split(' ');
 			}
 		}
 	}

@@ -33,18 +33,18 @@ namespace DataClients
 
         private IPEndPoint IpPoint;
         private String ServerStr = Environment.GetEnvironmentVariable("STP_SERVER") ?? "10.10.45.152";
-        private Int32 PortStr = 1070;
+        private Int32 Port = 1070;
 
         public NetClient()
         {
-            IpPoint = new IPEndPoint(IPAddress.Parse(ServerStr), PortStr);
+            IpPoint = new IPEndPoint(IPAddress.Parse(ServerStr), Port);
         }
 
         public NetClient(String ipAddr, Int32 port = 1070)
         {
             ServerStr = ipAddr;
-            PortStr = port;
-            IpPoint = new IPEndPoint(IPAddress.Parse(ServerStr), PortStr);
+            Port = port;
+            IpPoint = new IPEndPoint(IPAddress.Parse(ServerStr), Port);
         }
 
         /// <summary>
@@ -72,9 +72,9 @@ namespace DataClients
 
         public Byte[][] SocketWork(Cmd code, String val = "")
         {
-            Socket Socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            Socket.ReceiveTimeout = 5000;
-            Socket.SendTimeout = 5000;
+            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            socket.ReceiveTimeout = 5000;
+            socket.SendTimeout = 5000;
             List<Byte[]> result = new List<byte[]>();
 
             // isPacketStart=false means the reply has no leading mark byte and is read as one
@@ -108,15 +108,15 @@ namespace DataClients
 
             try
             {
-                Socket.Connect(IpPoint);
+                socket.Connect(IpPoint);
                 // Short pauses before send and receive give the server time between steps. Each
                 // read still waits up to the 5 s timeout.
                 Thread.Sleep(5);
-                Socket.Send(CreateCommand(code, val));
+                socket.Send(CreateCommand(code, val));
 
                 UInt32? sizeDownload = null;
                 Byte mark = 0x01;
-                if (isPacketStart) mark = SocketReadByte(ref Socket);
+                if (isPacketStart) mark = SocketReadByte(ref socket);
 
                 // Marks: 0x01 is a data packet, 0x02 is the count of packets announced, 0x03 means
                 // the server is busy so wait and read the mark again, and 0x00 or 0xFF ends the
@@ -130,31 +130,31 @@ namespace DataClients
                             List<Byte> item = new List<byte>();
                             if (code == Cmd.pasp_download)
                             {
-                                item.AddRange(SocketReadBytes(ref Socket, 16));
+                                item.AddRange(SocketReadBytes(ref socket, 16));
                                 // The pasp_download reply has a 16-byte header. Its last byte
                                 // being 1 means a further 1512 bytes of passport follow, giving
                                 // 1528 in total, which is the same as defaultLength.
-                                if (item.Last() == 1) item.AddRange(SocketReadBytes(ref Socket, 1512));  // Пасп
+                                if (item.Last() == 1) item.AddRange(SocketReadBytes(ref socket, 1512));  // Пасп
                                 mark = 255;
                                 result.Add(item.ToArray());
                             }
                             else
                             {
                                 // проверка на количество байтов - длинна
-                                UInt32 length = defaultLength > 0 ? defaultLength : BitConverter.ToUInt32(SocketReadBytes(ref Socket, 4), 0);
-                                item.AddRange(SocketReadBytes(ref Socket, length));
+                                UInt32 length = defaultLength > 0 ? defaultLength : BitConverter.ToUInt32(SocketReadBytes(ref socket, 4), 0);
+                                item.AddRange(SocketReadBytes(ref socket, length));
                                 mark = 255;
                                 result.Add(item.ToArray());
                             }
                             break;
                         case 0x02:
                             // количество байтов отданных или которые будут отданы дальше
-                            UInt32 receive = BitConverter.ToUInt32(SocketReadBytes(ref Socket, 4), 0);
+                            UInt32 receive = BitConverter.ToUInt32(SocketReadBytes(ref socket, 4), 0);
                             sizeDownload = sizeDownload == null ? receive : sizeDownload + receive;
                             break;
                         case 0x03:
                             Thread.Sleep(1000);
-                            if (isPacketStart) mark = SocketReadByte(ref Socket);
+                            if (isPacketStart) mark = SocketReadByte(ref socket);
                             continue;
                         case 0x00:
                             if (!isSizeKnown) throw new Exception("Can't catch all packeges.");
@@ -169,7 +169,7 @@ namespace DataClients
                         default:
                             throw new Exception("Can't get mark for download.");
                     }
-                    if (isSizeKnown) mark = SocketReadByte(ref Socket);
+                    if (isSizeKnown) mark = SocketReadByte(ref socket);
                 }
 
                 return result.ToArray();
@@ -182,8 +182,8 @@ namespace DataClients
             }
             finally
             {
-                if (Socket.Connected) Socket.Disconnect(false);
-                Socket.Close();
+                if (socket.Connected) socket.Disconnect(false);
+                socket.Close();
             }
         }
 

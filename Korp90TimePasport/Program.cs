@@ -12,7 +12,7 @@ namespace Korp90TimePasport
         static void Main(string[] args)
         {
             SybaseBD.CreateDbConnection();
-            STPClient sTPClient = new STPClient();
+            STPClient stpClient = new STPClient();
 
             Console.WriteLine("Start PasportTime Korp90");
 
@@ -25,28 +25,28 @@ namespace Korp90TimePasport
                 // connection.
                 while (check)
                 {
-                    check = !(SybaseBD.CheckConnection() && sTPClient.CheckConnection());
+                    check = !(SybaseBD.CheckConnection() && stpClient.CheckConnection());
                     if (check) Thread.Sleep(loopTime);
                 }
                 Console.WriteLine("Check date: " + fromDate.ToString("yyyy.MM.dd"));
-                (string name, string login)[] arr;
+                (string name, string link)[] arr;
                 // A listing that fails is asked for again, the same day, once both sides answer.
-                try { arr = sTPClient.GetListPasport(fromDate); }
+                try { arr = stpClient.GetListPasport(fromDate); }
                 catch { continue; }
-                foreach ((string name, string login) in arr)
+                foreach ((string name, string link) in arr)
                 {
                     // Names without a dash are skipped because the numeric part is taken from the
                     // text after the first dash. For example, "A-92-7" yields "92", which passes
                     // the range check.
                     if (!name.Contains('-')) continue;
-                    if (int.TryParse(name.Split('-')[1], out int temp))
+                    if (int.TryParse(name.Split('-')[1], out int number))
                     {
                         // Only batches numbered 91 to 94 inclusive are compared with the database.
                         // All others are ignored.
-                        if (temp >= 91 && temp <= 94)
+                        if (number >= 91 && number <= 94)
                         {
                             Console.WriteLine("Find: " + name.ToString());
-                            Pasport pasport = sTPClient.GetPasport(login);
+                            Pasport pasport = stpClient.GetPasport(link);
                             DBPasport curTimePasport = SybaseBD.FindPasport(name);
                             // FindPasport also returns exist = false when the query throws, so a
                             // connection error is logged to the file as a missing batch.
@@ -229,7 +229,7 @@ namespace Korp90TimePasport
 
         public static bool UpdateTimeStart(string nplav, DateTime start)
         {
-            int aa = 0;
+            int rows = 0;
             try
             {
                 dbConnect.Open();
@@ -241,7 +241,7 @@ namespace Korp90TimePasport
                     // such a batch can look changed on every pass.
                     cmd.Parameters.AddWithValue("d_beg", start.ToString("yyyy-MM-dd HH:mm:ss.f"));
                     cmd.Parameters.AddWithValue("nplav", nplav);
-                    aa = cmd.ExecuteNonQuery();
+                    rows = cmd.ExecuteNonQuery();
                     cmd.Dispose();
                 }
             }
@@ -255,13 +255,13 @@ namespace Korp90TimePasport
             }
             // True only when exactly one row matched. Zero rows, several rows, or an exception all
             // give false.
-            if (aa == 1) return true;
+            if (rows == 1) return true;
             return false;
         }
 
         public static bool UpdateTimeEnd(string nplav, DateTime end)
         {
-            int aa = 0;
+            int rows = 0;
             try
             {
                 dbConnect.Open();
@@ -270,7 +270,7 @@ namespace Korp90TimePasport
                     cmd.CommandText = $"update {db_name} set d_end=? where nplav=?";
                     cmd.Parameters.AddWithValue("d_end", end.ToString("yyyy-MM-dd HH:mm:ss.f"));
                     cmd.Parameters.AddWithValue("nplav", nplav);
-                    aa = cmd.ExecuteNonQuery();
+                    rows = cmd.ExecuteNonQuery();
                     cmd.Dispose();
                 }
             }
@@ -282,7 +282,7 @@ namespace Korp90TimePasport
             {
                 dbConnect.Close();
             }
-            if (aa == 1) return true;
+            if (rows == 1) return true;
             return false;
         }
     }

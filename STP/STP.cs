@@ -13,7 +13,7 @@ namespace STP
     {
         private IPEndPoint IpPoint;
         private string ServerStr = "10.10.45.152";
-        private int PortStr = 1070;
+        private int Port = 1070;
 
         public enum Cmd : uint
         {
@@ -25,14 +25,14 @@ namespace STP
 
         public NetClient()
         {
-            IpPoint = new IPEndPoint(IPAddress.Parse(ServerStr), PortStr);
+            IpPoint = new IPEndPoint(IPAddress.Parse(ServerStr), Port);
         }
 
         public NetClient(string ipAddr, int port = 1070)
         {
             ServerStr = ipAddr;
-            PortStr = port;
-            IpPoint = new IPEndPoint(IPAddress.Parse(ServerStr), PortStr);
+            Port = port;
+            IpPoint = new IPEndPoint(IPAddress.Parse(ServerStr), Port);
         }
        
         /// <summary>

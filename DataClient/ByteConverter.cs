@@ -43,7 +43,7 @@ namespace DataClient
             return tb;
         }
 
-        public static System.ValueTuple<DateTime, byte?[]>[] BytesToTimeLine(byte[] arr, DateTime date)
+        public static (DateTime, byte?[])[] BytesToTimeLine(byte[] arr, DateTime date)
         {
             var idx = 0;
             var lst = new System.Collections.Generic.List<(DateTime, byte?[])>();

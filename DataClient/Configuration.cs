@@ -30,7 +30,7 @@ namespace DataClient
             if (list_robots.ContainsKey(vdp) && analogs != null)
                 foreach (var an in analogs)
                     for (int i = 0; i < an.byteId.Length; i++)
-                        an.byteId[i] = (int)(an.byteId[i] >= 10 && an.byteId[i] < 20 ? an.byteId[i] + 0xC : an.byteId[i]);
+                        an.byteId[i] = an.byteId[i] >= 10 && an.byteId[i] < 20 ? an.byteId[i] + 0xC : an.byteId[i];
             if (vdp == -1) return analogs;
             var arr = File.ReadAllText(confDir + $"/vdc{vdp}_sensors.conf");
             var spl = arr.Split($"[END_VDC_COLLECTION]");

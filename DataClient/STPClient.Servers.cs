@@ -56,8 +56,7 @@ namespace DataClient
         /// </summary>
         public string GetServerNameById(int id)
         {
-            string name = id < servers.Count && id >= 0 ? servers[id].name : null;
-            return name;
+            return id < servers.Count && id >= 0 ? servers[id].name : null;
         }
         #region Config
         /// <summary>

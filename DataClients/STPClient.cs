@@ -275,7 +275,6 @@ namespace DataClients
         /// </summary>
         private Byte[] GetFile(DateTime time, ushort vdp, ushort index)
         {
-            List<Byte> resp = new List<byte>();
             string file_name = time.ToString("yyyyMMdd") + "." + vdp.ToString("D2") + index.ToString("D1");
             // Get file locally, otherwise from server
             List<Byte> tmp = new List<byte>();

@@ -216,7 +216,7 @@ namespace DataClients
         {
             List<ByteMatrix> result = new List<ByteMatrix>();
             List<Byte?> bytArr = new List<Byte?>();
-            DateTime current = new DateTime((Int32)time.Year, time.Month, time.Day, 0, 0, 0);
+            DateTime current = new DateTime(time.Year, time.Month, time.Day, 0, 0, 0);
             Int32 offsetCount = 0;
             try
             {

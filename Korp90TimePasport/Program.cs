@@ -45,7 +45,7 @@ namespace Korp90TimePasport
                         // All others are ignored.
                         if (number >= 91 && number <= 94)
                         {
-                            Console.WriteLine("Find: " + name.ToString());
+                            Console.WriteLine("Find: " + name);
                             Pasport pasport = stpClient.GetPasport(link);
                             DBPasport curTimePasport = SybaseBD.FindPasport(name);
                             // FindPasport also returns exist = false when the query throws, so a

@@ -290,8 +290,7 @@ namespace Mailing
                 EZFontInfo info;
                 if (_fonts.TryGetValue(name, out info))
                 {
-                    FontResolverInfo info_loc = new FontResolverInfo(info.FaceName, info.SimulateBold, info.SimulateItalic);
-                    return info_loc;
+                    return new FontResolverInfo(info.FaceName, info.SimulateBold, info.SimulateItalic);
                 }
 
                 // Unregistered family/style pairs go to PdfSharpCore's own resolver of the

@@ -25,7 +25,7 @@ namespace Mailing
                 var list = stp.GetListPasport(i);
                 foreach (var ID in list)
                 {
-                    Console.WriteLine($"{ID.Item1.ToString()} | {ID.Item2.ToString()}");
+                    Console.WriteLine($"{ID.Item1} | {ID.Item2}");
                     var pasport = stp.GetPasport(ID.Item2);
                     var comments = stp.GetIshData(pasport.time_start, pasport.time_end, (ushort)pasport.numVDP);
 

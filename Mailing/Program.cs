@@ -30,7 +30,7 @@ namespace Mailing
                     {
                         // Each space-separated word is tried as an address; words that don't parse
                         // are skipped and duplicates are dropped, compared in lower case.
-                        MailAddress adress = new MailAddress(word.ToLower());
+                        _ = new MailAddress(word.ToLower());
                         if(!mails.Contains(word.ToLower()))
                             mails.Add(word.ToLower());
                     }

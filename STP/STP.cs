@@ -207,7 +207,7 @@ namespace STP
                     {
                         // The subtraction is done in long, so the remainder never goes negative
                         // and the result always fits in an int.
-                        int toRead = (int)Math.Min((long)chunk.Length, length - recSize);
+                        int toRead = (int)Math.Min(chunk.Length, length - recSize);
                         int read = socket.Receive(chunk, 0, toRead, SocketFlags.None);
                         if (read == 0)
                             break;
@@ -306,12 +306,9 @@ namespace STP
 
         public static DateTime ConvertUnixTimeToDateTime(int unixTimeStamp)
         {
-            DateTime retVal = new DateTime(1970, 1, 1);
             // A fixed 5-hour offset is added instead of the machine's time zone, and the result
             // has DateTimeKind.Unspecified. For example, 0 gives 1970-01-01 05:00.
-            retVal = retVal.AddSeconds(unixTimeStamp).AddHours(5);
-            return retVal;
-            
+            return new DateTime(1970, 1, 1).AddSeconds(unixTimeStamp).AddHours(5);
         }
     }
 }

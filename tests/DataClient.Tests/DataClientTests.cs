@@ -10,11 +10,11 @@ using System.Threading.Tasks;
 using DataClient;
 using DataClient.Struct;
 
-public class DataClientJobTests
+public class DataClientTests
 {
     private static readonly string ExampleConfig = Path.Combine(Recorder.Root, "DataClientExample", "Config", "config.json");
 
-    public DataClientJobTests() => Recorder.Start();
+    public DataClientTests() => Recorder.Start();
 
     [Fact]
     public void Test2LogsTheConfiguredServers()

@@ -11,11 +11,11 @@ using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Tar;
 using SupportClasses;
 
-public class DataClientsJobTests
+public class DataClientsTests
 {
     private readonly string archive = Path.Combine(Path.GetTempPath(), "vdp-archive-" + Guid.NewGuid().ToString("N"));
 
-    public DataClientsJobTests()
+    public DataClientsTests()
     {
         Recorder.Start();
         Directory.CreateDirectory(archive);

@@ -9,12 +9,12 @@ using ICSharpCode.SharpZipLib.Tar;
 using Mailing;
 using SupportClasses;
 
-public class MailingJobTests : IDisposable
+public class MailingTests : IDisposable
 {
     private readonly string work = Directory.CreateTempSubdirectory("mailing-").FullName;
     private readonly Process smtp;
 
-    public MailingJobTests()
+    public MailingTests()
     {
         Recorder.Start();
         CopyFonts(work);
@@ -112,7 +112,7 @@ public class SZOReportTests
     [Fact]
     public void ATableLongerThanAPageRepeatsOnlyItsHeading()
     {
-        MailingJobTests.CopyFonts(Directory.GetCurrentDirectory());
+        MailingTests.CopyFonts(Directory.GetCurrentDirectory());
         var day = new DateTime(2001, 1, 1);
         var works = Enumerable.Range(0, 40).Select(h => new SZOWork
         {

@@ -76,24 +76,24 @@ namespace STP
                 _socket.Connect(IpPoint);
                 _socket.Send(CreateCommand(code, val));
                 bool is_first_char = true;
-                bool is_full_packget = true;
+                bool is_full_packet = true;
                 uint need_length_of_response = 0;
                 switch (code)
                 {
                     case Cmd.user_flags:
                         is_first_char = false;
-                        is_full_packget = true;
+                        is_full_packet = true;
                         need_length_of_response = 0;
 
                         break;
                     case Cmd.download_nh:
                         is_first_char = true;
-                        is_full_packget = true;
+                        is_full_packet = true;
                         need_length_of_response = 0;   
                         break;
                     case Cmd.check_command:
                         is_first_char = true;
-                        is_full_packget = false;
+                        is_full_packet = false;
                         need_length_of_response = 4;
                         break;
                     case Cmd.dir_browse:
@@ -121,7 +121,7 @@ namespace STP
                             rx.AddRange(SocketReadBytes(ref _socket, current_length));
 
 
-                            if (!is_full_packget)
+                            if (!is_full_packet)
                                 return rx.ToArray();
                             break;
                         case 0x02:
@@ -133,14 +133,14 @@ namespace STP
                             break;
                         // A 0x00 marker ends the transfer with whatever was collected.
                         case 0x0:
-                            if (!is_full_packget)
+                            if (!is_full_packet)
                                 throw new Exception("Can't catch all packeges.");
                             return rx.ToArray();
 
                         case 0xff: //  Ends downloading
                             // The total announced by a 0x02 marker must match the collected byte
                             // count exactly, or the transfer is treated as incomplete.
-                            if (is_full_packget && need_length_of_download != null && need_length_of_download == rx.Count)
+                            if (is_full_packet && need_length_of_download != null && need_length_of_download == rx.Count)
                                 return rx.ToArray();
                             else
                                 throw new Exception("Can't catch all packeges.");
@@ -150,7 +150,7 @@ namespace STP
                     }
                     // Only full-packet commands read a new marker; check_command stays on 0x01 and
                     // returns after its first fixed-length block.
-                    if (is_full_packget)
+                    if (is_full_packet)
                         first_char = SocketReadByte(ref _socket);
                 }
             }
